@@ -138,9 +138,10 @@ namespace ModernMowCabMap.Example
         // A short click: pointer down, a few frames, pointer up, then time for the screen to repaint.
         public void Click(string name)
         {
-            Key(name).Activate(new PickableActivateEvent());
+            var key = Key(name);
+            key.Activate(new PickableActivateEvent());
             Run(0.1f);
-            Key(name).Deactivate();
+            key.Deactivate();
             Run(0.3f);
         }
     }

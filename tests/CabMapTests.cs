@@ -106,6 +106,10 @@ namespace ModernMowCabMap.Tests
             var stock = World.Map.mapCamera;
             var container = typeof(MapBuilder).GetField("_container", BindingFlags.Instance | BindingFlags.NonPublic);
             var mesh = typeof(MapBuilder).GetField("_meshRenderer", BindingFlags.Instance | BindingFlags.NonPublic);
+            (float, float, bool, bool) StockMap()
+            {
+                return (stock.orthographicSize, World.Map.ScaledFor, ((Transform)container.GetValue(World.Map)).gameObject.activeSelf, ((MapMesh)mesh.GetValue(World.Map)).IsVisible);
+            }
             Camera drawn = null;
             var during = (0f, 0f, false, false);
             void Render(ScriptableRenderContext ctx, Camera cam)
@@ -113,7 +117,7 @@ namespace ModernMowCabMap.Tests
                 if (cam.targetTexture != null)
                 {
                     drawn = cam;
-                    during = (stock.orthographicSize, World.Map.ScaledFor, ((Transform)container.GetValue(World.Map)).gameObject.activeSelf, ((MapMesh)mesh.GetValue(World.Map)).IsVisible);
+                    during = StockMap();
                 }
             }
             RenderPipelineManager.beginCameraRendering += Render;   // after the mod's own callback
@@ -121,8 +125,7 @@ namespace ModernMowCabMap.Tests
             RenderPipelineManager.beginCameraRendering -= Render;
 
             Assert.Equal((250f, 250f, true, true), during);
-            Assert.Equal((1200f, 1200f, false, false), (stock.orthographicSize, World.Map.ScaledFor,
-                ((Transform)container.GetValue(World.Map)).gameObject.activeSelf, ((MapMesh)mesh.GetValue(World.Map)).IsVisible));
+            Assert.Equal((1200f, 1200f, false, false), StockMap());
             Assert.False(drawn.enabled);
 
             // Walking out of reach hands the screen's own material back.

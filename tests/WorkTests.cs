@@ -29,6 +29,8 @@ namespace ModernMowCabMap.Tests
 
         static bool Flag(Car car, string key) { return car.KeyValueObject[key].BoolValue; }
 
+        static (bool, bool, bool) LinkDigPose(Car ditcher) { return (Flag(ditcher, "mow.enabled"), Flag(ditcher, "mow.dig"), Flag(ditcher, "mow.pose")); }
+
         static void SetFlag(Car car, string key, bool on) { car.KeyValueObject[key] = Value.Bool(on); }
 
         Car AddCar(string id, string definition)
@@ -95,7 +97,7 @@ namespace ModernMowCabMap.Tests
 
             SetFlag(World.Badger, "mow.dig", false);
             World.Run(0.3f);
-            Assert.Equal((false, false, false), (Flag(ditcher, "mow.enabled"), Flag(ditcher, "mow.dig"), Flag(ditcher, "mow.pose")));
+            Assert.Equal((false, false, false), LinkDigPose(ditcher));
 
             SetFlag(ditcher, "mow.dig", true);
             World.Run(0.3f);
@@ -123,7 +125,7 @@ namespace ModernMowCabMap.Tests
             flat.Couple(Car.LogicalEnd.B, ditcher, Car.LogicalEnd.A);
             World.Run(0.3f);
             Assert.False(Flag(World.Badger, "mow.dig"));
-            Assert.Equal((false, false, false), (Flag(ditcher, "mow.enabled"), Flag(ditcher, "mow.dig"), Flag(ditcher, "mow.pose")));
+            Assert.Equal((false, false, false), LinkDigPose(ditcher));
         }
     }
 }
