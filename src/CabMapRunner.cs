@@ -707,8 +707,6 @@ namespace ModernMowCabMap
             }
             try
             {
-                var tuned = 0;
-                var work = 0;
                 foreach (var hc in car.BodyTransform.GetComponentsInChildren<Effects.HeadlightController>(true))
                 {
                     if (hc == null || _tuned.Contains(hc.GetInstanceID()))
@@ -731,7 +729,6 @@ namespace ModernMowCabMap
                         {
                             hc.emissiveLightProfile = CoolProfile(hc.emissiveLightProfile);
                         }
-                        tuned++;
                     }
                     else if (part.name.StartsWith("Work Light"))
                     {
@@ -751,7 +748,6 @@ namespace ModernMowCabMap
                         {
                             hc.volumetricLightProfile = NoShaft(hc.volumetricLightProfile);
                         }
-                        work++;
                     }
                     else
                     {
