@@ -449,7 +449,6 @@ namespace ModernMowCabMap
             {
                 return;
             }
-            Quaternion rot;
             if (v.follow)
             {
                 var tc = TrainController.Shared;
@@ -466,7 +465,7 @@ namespace ModernMowCabMap
                     UpdateLed(carId, cp);
                 }
             }
-            rot = (_cam != null ? _cam : builder.mapCamera).transform.localRotation;
+            var rot = (_cam != null ? _cam : builder.mapCamera).transform.localRotation;
             var dir3 = dir == "up" ? rot * Vector3.up
                      : dir == "down" ? rot * Vector3.down
                      : dir == "left" ? rot * Vector3.left
